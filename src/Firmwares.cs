@@ -173,6 +173,7 @@ namespace SerialFirmwareUpdater
             {
                 foreach (Entry e in Entries)
                 {
+                    Say("Firmware for " + e.DeviceModel + ((e.HWRev == "") ? "" : " HW rev " + e.HWRev) + ": v" + e.Version);
                 }
             }
         }
