@@ -234,6 +234,12 @@ namespace SerialFirmwareUpdater
                 // testing?
                 return;
             }
+            if (txtDebug.InvokeRequired)
+            {
+                // called from an UpdateTarget's worker thread: the box belongs to the GUI thread
+                txtDebug.BeginInvoke(new Action<string>(Say), s);
+                return;
+            }
             txtDebug.Text += (s + "\r\n");
             txtDebug.SelectionStart = txtDebug.Text.Length;
             txtDebug.ScrollToCaret();
