@@ -154,7 +154,11 @@ namespace SerialFirmwareUpdater
 
             Entry ent = new Entry(device, hwRev);
             ent.fwHex = data;
-            ProcessHex(ent);
+            if (!ProcessHex(ent))
+            {
+                // no image was made: offering it would replace a good entry and break the update
+                return 0;
+            }
             lock (Entries)
             {
                 Entry m = BestEntryFor(device, hwRev);
