@@ -3,6 +3,9 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
+// Windows Forms controls are made on one thread at a time: no test classes side by side
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SerialFirmwareUpdater.Tests
 {
     public class WizardTests
