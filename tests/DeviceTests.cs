@@ -84,7 +84,7 @@ namespace SerialFirmwareUpdater.Tests
             {
                 UpdateTarget ut = Checked(d.Port);
                 ut.StartThread(UpdateTarget.WorkerAction.applyUpdate);
-                while (ut.PercentDone == 0)
+                while (ut.PercentDone == 0 && ut.Thread.IsAlive)
                 {
                     Thread.Sleep(1);
                 }
