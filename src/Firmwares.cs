@@ -201,8 +201,19 @@ namespace SerialFirmwareUpdater
                 return 0;
             }
             // insist on opening the port exactly as expected... may learn to improve this...
-            OpenPort(port);
-            bool ok = UpdateDevice(SPFor(port), be, deviceType, hwRev, del, false);
+            if (!OpenPort(port))
+            {
+                return 0;
+            }
+            bool ok = false;
+            try
+            {
+                ok = UpdateDevice(SPFor(port), be, deviceType, hwRev, del, false);
+            }
+            catch (Exception exc)
+            {
+                Say("Couldn't update device " + port + " " + exc.Message);
+            }
             Say("Update done, close serial port " + port);
             SPFor(port).Close();
             return (ok) ? be.Version : 0;

@@ -24,6 +24,11 @@ namespace SerialFirmwareUpdater.Tests
                 }
             }
 
+            public void Stop()
+            {
+                Process.Start("kill", "-STOP " + proc.Id).WaitForExit();
+            }
+
             public void Dispose()
             {
                 proc.Kill();
@@ -74,6 +79,26 @@ namespace SerialFirmwareUpdater.Tests
                 ut.DoWork(UpdateTarget.WorkerAction.initialChecks);
                 Assert.Equal(1, ut.DeviceVer);
                 Assert.Equal("Up to date", ut.Status);
+            }
+        }
+
+        [Fact]
+        public void UpdateFailsWhereTheDeviceIsGoneOrSilent()
+        {
+            UpdateTarget ut;
+            using (StandIn d = new StandIn("EP352 0"))
+            {
+                ut = Checked(d.Port);
+            }
+            // unplugged after the check: the port can't be opened
+            ut.DoWork(UpdateTarget.WorkerAction.applyUpdate);
+            Assert.Equal("Update failed", ut.Status);
+            using (StandIn d = new StandIn("EP352 0"))
+            {
+                ut = Checked(d.Port);
+                d.Stop(); // no answer to _firmware
+                ut.DoWork(UpdateTarget.WorkerAction.applyUpdate);
+                Assert.Equal("Update failed", ut.Status);
             }
         }
 
