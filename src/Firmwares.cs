@@ -127,6 +127,7 @@ namespace SerialFirmwareUpdater
                     Thread.Sleep(250);
                 }
                 Say("Did not get expected response to version query.");
+                sp.Close();
             }
             catch(Exception exc)
             {
