@@ -24,8 +24,7 @@ namespace SerialFirmwareUpdater
             }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Wizard staring_form = new Wizard();
-            Application.Run(staring_form);
+            Application.Run(new Wizard());
         }
     }
 }
