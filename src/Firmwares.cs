@@ -399,7 +399,7 @@ namespace SerialFirmwareUpdater
             return MakeImage(ent);
         }
 
-        bool DoStuffFor(Entry ent, uint from, uint to)
+        bool AddPageToImage(Entry ent, uint from, uint to)
         {
             if ((from & ~(0x7ff)) != ((to - 1) & ~(0x7ff)))
             {
@@ -451,12 +451,12 @@ namespace SerialFirmwareUpdater
             // write the image
             for (uint i = 2 * 1024; i < ent.Mem.Length; i += 2 * 1024)
             {
-                if (!DoStuffFor(ent, i, i + 2 * 1024))
+                if (!AddPageToImage(ent, i, i + 2 * 1024))
                 {
                     return false;
                 }
             }
-            if (!DoStuffFor(ent, 0, 2 * 1024))
+            if (!AddPageToImage(ent, 0, 2 * 1024))
             {
                 return false;
             }
