@@ -116,13 +116,13 @@ namespace SerialFirmwareUpdater
                     }
 
                     Say("Got '" + res + "'");
-                    string[] vsexpL = res.Split(' ');
-                    if ((vsexpL.Length == 3 || vsexpL.Length == 4) && vsexpL[0].Trim() == "Version")
+                    string[] vers = res.Split(' ');
+                    if ((vers.Length == 3 || vers.Length == 4) && vers[0].Trim() == "Version")
                     {
                         // got a hit (to report back up)
                         Say("Version done, close serial port " + port);
                         sp.Close();
-                        return vsexpL;
+                        return vers;
                     }
                     Thread.Sleep(250);
                 }
