@@ -33,7 +33,7 @@ namespace SerialFirmwareUpdater {
 
 // Callbacks 
    public delegate void RefreshDel();
-   public delegate void TheadDoneDel(UpdateTarget ut);
+   public delegate void ThreadDoneDel(UpdateTarget ut);
 
 // non-GUI data for work and callbacks.
    public Thread      Thread;
@@ -42,7 +42,7 @@ namespace SerialFirmwareUpdater {
    public Firmwares   FW;
    public Wizard        WizardForm;
    public RefreshDel  Refresh;
-   public TheadDoneDel ThreadDone;
+   public ThreadDoneDel ThreadDone;
 
    public UpdateTarget( Firmwares fw){
       FW = fw;
