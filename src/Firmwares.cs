@@ -323,7 +323,7 @@ namespace SerialFirmwareUpdater
             long memUsed = 0;
             bool done = false;
 
-            Say("Protecting " + ((uint)(2 * 1024)).ToString("x") + " to " + ((uint)(1024 * 6 - 1)).ToString("x"));
+            Say("Protecting " + (2 * 1024).ToString("x") + " to " + (1024 * 6 - 1).ToString("x"));
 
             while (!done && (line = sr.ReadLine()) != null)
             {
@@ -426,7 +426,7 @@ namespace SerialFirmwareUpdater
             uint end = to - 1;
             uint len = end - start + 1;
 
-            ent.Image[ent.ImageP++] = (byte)(1);
+            ent.Image[ent.ImageP++] = 1;
             ent.Image[ent.ImageP++] = (byte)((start >> (8 * 3)) & 0xff);
             ent.Image[ent.ImageP++] = (byte)((start >> (8 * 2)) & 0xff);
             ent.Image[ent.ImageP++] = (byte)((start >> (8 * 1)) & 0xff);
